@@ -1,0 +1,16 @@
+using System;
+using System.Windows.Forms;
+
+namespace Updater {
+    static class Program {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        [STAThread]
+        static void Main(string[] args) {
+            System.Windows.Forms.Application.EnableVisualStyles();
+            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new Main(args));
+        }
+    }
+}
