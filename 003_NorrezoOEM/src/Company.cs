@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 
 using Norrezo.PABX;
-using Norrezo.PABX.Protocol;
+using static Norrezo.PABX.Protocol;
 
 namespace Norrezo.OEM
 {
@@ -64,7 +64,7 @@ namespace Norrezo.OEM
                 return modellist[index].model;
             }
             // Out of range indexes, including -1 from an empty selection, fall back to XIP-270.
-            return Model.XIP_270;
+            return Model.XIP270;
         }
 
         public static string GetModelName()
@@ -95,21 +95,21 @@ namespace Norrezo.OEM
         /// </summary>
         static List<info> modellist = new List<info>
         {
-            new info(Model.XIP_500      , PabxIds.XIP_500       , "XIP-500"),
-            new info(Model.XIP_270      , PabxIds.XIP_270       , "XIP-270"),
-            new info(Model.XIP_240      , PabxIds.XIP_240       , "XIP-240"),
-            new info(Model.XIP_230      , PabxIds.XIP_230       , "XIP-230"),
-            new info(Model.XIP_220      , PabxIds.XIP_220       , "XIP-220"),
-            new info(Model.XIP_220_GSM  , PabxIds.XIP_220_GSM   , "XIP-220 GSM"),
-            new info(Model.XT_320       , PabxIds.XT_320        , "XT-320"),
-            new info(Model.XT_160       , PabxIds.XT_160        , "XT-160"),
-            new info(Model.XT_100       , PabxIds.XT_100        , "XT-100"),
-            new info(Model.XIP_230_LITE , PabxIds.XIP_230_LITE  , "XIP-230 LITE"),
-            new info(Model.XIP_220_LITE , PabxIds.XIP_220_LITE  , "XIP-220 LITE"),
-            new info(Model.XIP_220_GSM_L, PabxIds.XIP_220_GSM_L , "XIP-220 GSM LITE"),
-            new info(Model.XIP_220P_GIGA, PabxIds.XIP_220_PLUS_G, "XIP-220 Plus Giga"),
-            new info(Model.XIP_220_LITE_IP, PabxIds.XIP_220_LITE_IP , "XIP-220 LITE IP"),
-            new info(Model.XIP_220P_CPE, PabxIds.XIP_220P_CPE , "XIP-220 Plus CPE")
+            new info(Model.XIP500      , PabxIds.PABXXIP500       , "XIP-500"),
+            new info(Model.XIP270      , PabxIds.PABXXIP270       , "XIP-270"),
+            new info(Model.XIP240      , PabxIds.PABXXIP240       , "XIP-240"),
+            new info(Model.XIP230      , PabxIds.PABXXIP230       , "XIP-230"),
+            new info(Model.XIP220      , PabxIds.PABXXIP220       , "XIP-220"),
+            new info(Model.XIP220GSM  , PabxIds.PABXXIP220GSM   , "XIP-220 GSM"),
+            new info(Model.XT320       , PabxIds.PABXXT320        , "XT-320"),
+            new info(Model.XT160       , PabxIds.PABXXT160        , "XT-160"),
+            new info(Model.XT100       , PabxIds.PABXXT100        , "XT-100"),
+            new info(Model.XIP230LITE , PabxIds.PABXXIP230LT  , "XIP-230 LITE"),
+            new info(Model.XIP220LITE , PabxIds.PABXXIP220LT  , "XIP-220 LITE"),
+            new info(Model.XIP220GSMLITE, PabxIds.PABXXIP220GSMLT , "XIP-220 GSM LITE"),
+            new info(Model.XIP220GIGA, PabxIds.PABXXIP220GIGA, "XIP-220 Plus Giga"),
+            new info(Model.XIP220LITEIP, PabxIds.PABXXIP220LITEIP , "XIP-220 LITE IP"),
+            new info(Model.XIP220GIGAL, PabxIds.PABXXIP220GIGAL , "XIP-220 Plus CPE")
         };
         #endregion
     }

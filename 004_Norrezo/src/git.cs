@@ -21,9 +21,17 @@ namespace Norrezo
 
 namespace Norrezo.OS
 {
-    public class OSAgOutlook
+    /// <summary>
+    /// Placeholder for the Outlook agenda, a Windows host program: it is never created and finds
+    /// nothing.
+    /// </summary>
+    public class OSAgOutlook: IAgenda
     {
         public OSAgOutlook(bool cc) {}
+        public bool IsCreated { get { return false; } }
+        public void Create() {}
+        public void Destroy() {}
+        public string Find(string numero) {return "";}
     }
 
     public class OutlookConverter: IOutlookConverter
