@@ -26,6 +26,30 @@ namespace Norrezo.MesaMP.Bilhetagem
 		public enum fFlags { fTransferencia = 1, fEntrada = 2, fGuardaNoturno = 4, fCodConta = 8,
 			fLinhaPriv = 16, fTrTronco = 32, fRamTronco = 64 }
 
+		public Bilhete() { }
+
+		/// <summary>
+		/// A TXBILHETAGEM record: fFlags, extension port (2), trunk, account code (2), SIP
+		/// integration, day, month, year - 2000, hour, minute, duration hours, minutes, seconds,
+		/// ring time, then the number in ASCII.
+		/// </summary>
+		public Bilhete(byte[] info)
+		{
+			StringBuilder f = new StringBuilder();
+			for (int i = 0; i < 7; i++)
+				if ((info[0] & (1 << i)) != 0)
+					f.Append(i + 1);
+			Flag = f.ToString();
+			Ramal = Eeprom.InterfacePabx.Eeprom.NumFlex.GetNum(Protocol.cPorta(info[1], info[2]));
+			Tronco = info[3];
+			Conta = Protocol.cPorta(info[4], info[5]);
+			SipIntegrado = info[6];
+			Data = new DateTime(2000 + info[9], info[8], info[7], info[10], info[11], 0);
+			Duracao = new DateTime(1, 1, 1, info[12], info[13], info[14]);
+			Tempo = info[15];
+			Numero = Encoding.ASCII.GetString(info, 16, info.Length - 16);
+		}
+
 		/// <summary>
 		/// Filters use DataView RowFilter syntax, matching the flag digit anywhere in the string;
 		/// this works only while every Flags value is a single digit.

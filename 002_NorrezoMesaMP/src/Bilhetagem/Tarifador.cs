@@ -4,6 +4,7 @@ using System.Text;
 using Norrezo.MesaMP.Com32.Network;
 using Norrezo.MesaMP.Com32.Sockets;
 using Norrezo.MesaMP.Config;
+using Norrezo.MesaMP.Crypt;
 
 namespace Norrezo.MesaMP.Bilhetagem
 {
@@ -76,6 +77,23 @@ namespace Norrezo.MesaMP.Bilhetagem
 			Clients.Remove(socket);
 		}
 		
+		/// <summary>
+		/// A call record from the PABX: stored in the month's table, then sent to the billing
+		/// clients when the billing server is open.
+		/// </summary>
+		public static void Registra(byte[] info)
+		{
+			Bilhete bil = new Bilhete(info);
+			string tabela = Profile.Path + "data/bil" + bil.Data.ToString("yyyyMM") + ".dat";
+			System.Data.DataSet db = Bilhete.CreateDataSet();
+			if (File.Exists(tabela))
+				CryptDB.Decrypt(ref db, tabela);
+			db.Tables["bil"].Rows.Add(bil.FillRow(db.Tables["bil"].NewRow()));
+			CryptDB.Crypt(ref db, tabela);
+			if (Server != null)
+				Send(bil);
+		}
+
 		/// <summary>
 		/// Each record is one ASCII line ending in "\n", sent to every connected client, or
 		/// appended to the queue file when none is connected.

@@ -6,9 +6,8 @@ namespace Norrezo.MesaMP.Monitoracao {
     using System.Xml.Schema;
     using System.Threading;
     using Norrezo.MesaMP.Eeprom;
-    using Norrezo.MesaMP.Com32.Comunicacao;
     using System.Windows.Forms;
-    using Norrezo.MesaMP.Eeprom.InterfacePabx;
+    using static Norrezo.MesaMP.MesaMP;
     using Norrezo.PABX;
 
     /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Norrezo.MesaMP.Com32.Sockets;
 using Norrezo.MesaMP.Config;
+using Updater;
 
 namespace Norrezo.MesaMP.Com32.Network
 {
@@ -204,7 +205,7 @@ namespace Norrezo.MesaMP.Com32.Network
 		/// </summary>
 		public void Send(NetworkProtocol tipo, byte id, byte[] info, int len) {
 			// The source address is 0 when Com32 is not set.
-			int endereco = (Comunicacao.Com32 != null) ? Comunicacao.Com32.QuemSouEu : 0;
+			int endereco = Comunicacao.Com32.QuemSouEu;
 			// cria pacote a ser enviado
 			byte[] data = new byte[len+8];
 			int i = 0;

@@ -8,6 +8,7 @@ using System.Timers;
 
 using Norrezo.MesaMP.Com32.Sockets;
 using Norrezo.PABX;
+using Updater;
 
 namespace Norrezo.MesaMP.Com32.Network
 {
@@ -152,7 +153,7 @@ namespace Norrezo.MesaMP.Com32.Network
         {
             if (dh != null)
             {
-                dh(Protocol.Enderecos.Broadcast, (Protocol.Comandos)tipo, info);
+                dh(Protocol.Enderecos.BROADCAST, (Protocol.Comandos)tipo, info);
             }
         }
 
@@ -226,20 +227,20 @@ namespace Norrezo.MesaMP.Com32.Network
                     break;
 
                 case NetProtOpen.VersionInfo:
-                    if ((info[0] == (byte)'v' && Vals.Pabx == Model.FOURCAPI) ||
-                        (info[0] == (byte)'g' && Vals.Pabx == Model.K64BV_4) ||
-                        (info[0] == (byte)'G' && Vals.Pabx == Model.K16BV_4) ||
-                        (info[0] == (byte)'V' && Vals.Pabx == Model.FOURCOM) ||
-                        (info[0] == (byte)'x' && Vals.Pabx == Model.EIGHTCAPI) ||
-                        (info[0] == (byte)'X' && Vals.Pabx == Model.EIGHTCOM) ||
-                        (info[0] == (byte)'n' && Vals.Pabx == Model.EIGHTSCAPI) ||
-                        (info[0] == (byte)'i' && Vals.Pabx == Model.EIGHTSCOM) ||
-                        (info[0] == (byte)'I' && Vals.Pabx == Model.TWOXXI) ||
-                        (info[0] == (byte)'s' && Vals.Pabx == Model.KSPCBM) ||
-                        (info[0] == (byte)'N' && Vals.Pabx == Model.FIVEDID) ||
-                        (info[0] == (byte)'L' && Vals.Pabx == Model.THREEIP) ||
-                        (info[0] == (byte)'s' && Vals.Pabx == Model.Telenium1000) ||
-                        (info[0] == (byte)'S' && Vals.Pabx == Model.Telenium100)
+                    if ((info[0] == (byte)'v' && Vals.Pabx == Model.XIP230) ||
+                        (info[0] == (byte)'g' && Vals.Pabx == Model.XIP220GIGA) ||
+                        (info[0] == (byte)'G' && Vals.Pabx == Model.XIP220GIGAL) ||
+                        (info[0] == (byte)'V' && Vals.Pabx == Model.XIP270) ||
+                        (info[0] == (byte)'x' && Vals.Pabx == Model.XIP500) ||
+                        (info[0] == (byte)'X' && Vals.Pabx == Model.XIP220) ||
+                        (info[0] == (byte)'n' && Vals.Pabx == Model.XIP240) ||
+                        (info[0] == (byte)'i' && Vals.Pabx == Model.XT100) ||
+                        (info[0] == (byte)'I' && Vals.Pabx == Model.XT160) ||
+                        (info[0] == (byte)'s' && Vals.Pabx == Model.XT320) ||
+                        (info[0] == (byte)'N' && Vals.Pabx == Model.XIP230LITE) ||
+                        (info[0] == (byte)'L' && Vals.Pabx == Model.XIP220LITE) ||
+                        (info[0] == (byte)'s' && Vals.Pabx == Model.XIP220GSMLITE) ||
+                        (info[0] == (byte)'S' && Vals.Pabx == Model.XIP220GSM)
                         )
                     {
                         StringBuilder Version = new StringBuilder();
@@ -261,7 +262,7 @@ namespace Norrezo.MesaMP.Com32.Network
                             MesaMP.Mesa.Question(Pergunta.ToString(), (resp) => {
                                 if (resp == DialogResult.Yes)
                                 {
-                                    prot.Send(NetworkProtocol.Upgrade, (byte)NetProtUpgrade.AskUpgrade);
+                                    prot.Send(NetworkProtocol.Upgrade, (byte)NetProtUpgrade.RequestUpgrade);
                                 }
                                 else
                                 {
@@ -426,13 +427,13 @@ namespace Norrezo.MesaMP.Com32.Network
                 {
                     File.Delete("Updater.exe");
                 }
-                File.Move("packet.001", "Updater.exe");
+                File.Move(Config.Profile.Path + "packet.001", "Updater.exe");
                 System.Diagnostics.Process p = new System.Diagnostics.Process();
                 p.StartInfo.WorkingDirectory = Directory.GetCurrentDirectory();
                 if (File.Exists("uLaunch.exe")) { p.StartInfo.FileName = "uLaunch"; }
                 else
                 {
-                    p.StartInfo.FileName = "Updater";
+                    p.StartInfo.FileName = "Updater.exe";
                     if (Platform.IsVista) { p.StartInfo.Verb = "runas"; }
                     p.StartInfo.UseShellExecute = true;
                 }
