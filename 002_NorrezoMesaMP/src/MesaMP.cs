@@ -91,7 +91,7 @@ namespace Norrezo.MesaMP
             MesaStatus.Status = new MesaStatus();
             Com32.Comunicacao.Com32.FimInicializa = true;
             Ui(() => {
-                conexao.Text = "Conectado: " + Configuracao.Comunicacao.Ramal;
+                conexao.Text = "Conectado: " + InterfacePabx.Eeprom.NumFlex.GetNum(Com32.Comunicacao.Com32.QuemSouEu);
                 UpdateServico(true);
                 foreach (Form f in OpenWindows) f.Refresh();
             });
