@@ -74,6 +74,7 @@ namespace Norrezo.MesaMP.Monitoracao.Chat
             Envia(NetProtChat.Message, Peer, entrada.Text);
             Escreve(Configuracao.Comunicacao.Ramal + ": " + entrada.Text);
             entrada.Clear();
+            Atualiza();
         }
 
         private static void Envia(NetProtChat tipo, int destino, string mensagem)
