@@ -531,6 +531,7 @@ namespace Norrezo.MesaMP.Monitoracao {
                 // a duplicate key in the file throws ArgumentException.
                 reader.Read();
                 List<Node<int, Node<int, string>>> l = s.Deserialize(reader) as List<Node<int, Node<int, string>>>;
+                reader.ReadEndElement();
                 if (l == null) {
                     return;
                 }
