@@ -52,6 +52,7 @@ public class MesaFixture : IDisposable
     /// <summary>Back to the model and the open link that the tests start from.</summary>
     public void Reset()
     {
+        CloseMessages();
         Vals.Update(Model.XIP220);
         Configuracao.Comunicacao.Server = false;
         if (!Com.FimInicializa)
@@ -63,7 +64,11 @@ public class MesaFixture : IDisposable
 
     public static bool WaitFor(Func<bool> cond, int ms = 10000)
     {
-        for (int i = 0; i < ms / 50 && !cond(); i++) Thread.Sleep(50);
+        for (int i = 0; i < ms / 50; i++)
+        {
+            if (cond()) return true;
+            Thread.Sleep(50);
+        }
         return cond();
     }
 
@@ -89,8 +94,8 @@ public class MesaFixture : IDisposable
     {
         string[] t = null;
         Ui(() => {
-            var boxes = Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToArray();
-            t = boxes.Select(f => string.Join(" ", f.Controls.Cast<Control>().Select(c => c.Text))).ToArray();
+            var boxes = Mesa.OwnedForms.Where(f => f.GetType().Name == "MessageBoxForm").ToArray();
+            t = boxes.Select(f => (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).ToArray();
             foreach (Form f in boxes) f.Close();
         });
         return t;

@@ -55,6 +55,32 @@ public class MesaOpeningTests
         Assert.True(MesaFixture.WaitFor(() => Com.FimInicializa, 15000));
     }
 
+    [Fact]
+    public void RefusalAndAnotherModelCloseTheConnectionWithTheirMessages()
+    {
+        try
+        {
+            foreach (var c in new[] { new[] { "reject=true", Norrezo.MesaMP.Resource.connRefused }, new[] { "model=v", Norrezo.MesaMP.Resource.ErroMesaId } })
+            {
+                mesa.Server.Kill();
+                Assert.True(MesaFixture.WaitFor(() => !Com.FimInicializa));
+                mesa.CloseMessages();
+                mesa.StartServer(c[0]);
+                Com.Open();
+                string[] m = null;
+                Assert.True(MesaFixture.WaitFor(() => (m = mesa.CloseMessages()).Length > 0, 15000));
+                Assert.Contains(c[1], m);
+                Assert.False(Com.FimInicializa);
+            }
+        }
+        finally
+        {
+            mesa.Server.Kill();
+            mesa.StartServer();
+            mesa.Reset();
+        }
+    }
+
     static object Private(object o, string name, params object[] args)
     {
         try { return o.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).Invoke(o, args); }

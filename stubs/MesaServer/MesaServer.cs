@@ -27,15 +27,14 @@ static class MesaServer
         { "updates", "updates" },    // folder of update.NNN files sent on Upgrade/RequestSetup
         { "model", "X" },            // model character of VersionInfo
         { "version", "5.4.4" },      // version of VersionInfo
-        { "console", "0" },          // port of the first console; the next ones get the following ports
-        { "ramal", "200" },          // extension of the first console; the next ones get the following numbers
+        { "console", "0" },          // port of the first console; the others get the next free ones
+        { "ramal", "200" },          // extension of the first console; the others get the next ones
         { "flags", "=\\\\" },          // billing (' ', '-' or '='), right click and chat ('\\' on)
         { "reject", "false" },       // true refuses every console
         { "files", "files" },        // folder of configuration files sent on AskFiles (names relative to it)
         { "upgrade", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Updater.exe") }, // sent as packet.001
         { "tables", "tables" },      // folder of billing tables (bilYYYYMM.dat)
     };
-    static int abertas;
 
     static readonly List<Client> clients = new List<Client>();
 
@@ -188,7 +187,9 @@ static class MesaServer
                         Send(NetworkProtocol.Open, (byte)NetProtOpen.Reject, null);
                         break;
                     }
-                    int n = Interlocked.Increment(ref abertas) - 1;
+                    // The first port (and extension) that no open console holds.
+                    int n = 0;
+                    while (Array.Exists(Opened(), c => c.Port == int.Parse(Settings["console"]) + n)) n++;
                     int port = int.Parse(Settings["console"]) + n;
                     byte[] setup = Encoding.ASCII.GetBytes("  " + Settings["flags"] + (int.Parse(Settings["ramal"]) + n));
                     setup[0] = (byte)(port >> 8); setup[1] = (byte)port;
