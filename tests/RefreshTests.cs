@@ -4,7 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Norrezo.MesaMP;
+using Norrezo.MesaMP.Com32.Network;
 using Norrezo.MesaMP.Monitoracao;
+using Norrezo.MesaMP.Monitoracao.Chat;
 using Norrezo.MesaMP.Operacao;
 using Norrezo.PABX;
 using Xunit;
@@ -154,6 +156,23 @@ public class RefreshTests
         Spont("07 00 01 01");
         Com.FimInicializa = true;
         Assert.False(S.Ramais[1].Ausente);
+    }
+
+    [Fact]
+    public void ChangedConfigurationIsAskedForAgainAndClientDataSetsTheFlags()
+    {
+        MesaStatus antes = S;
+        File.Delete(Norrezo.MesaMP.Config.Profile.Path + "data/e2prom.xml");
+        Spont("1D");
+        Assert.True(MesaFixture.WaitFor(() => S != antes && Com.FimInicializa));
+        Assert.True(File.Exists(Norrezo.MesaMP.Config.Profile.Path + "data/e2prom.xml"));
+
+        Chat c = mesa.Open<Chat>();
+        mesa.Command("clientdata -//");
+        Assert.True(MesaFixture.WaitFor(() => !NetworkClient.EnableChat && c.IsDisposed));
+        Assert.True(NetworkClient.Bilhetagem && !NetworkClient.BilPriv && !NetworkClient.ClickDireita);
+        mesa.Command("clientdata =\\\\");
+        Assert.True(MesaFixture.WaitFor(() => NetworkClient.EnableChat && NetworkClient.ClickDireita));
     }
 
     [Fact]

@@ -70,7 +70,7 @@ namespace Norrezo.MesaMP.Com32.Sockets
                     if (OnRead != null) OnRead(this, data);
                 }
             }
-            catch (Exception e) { Console.Error.WriteLine(e); }
+            catch { }
             Disconnect();
         }
 
