@@ -49,6 +49,13 @@ public class MesaFixture : IDisposable
         Server = Helpers.StartStub("MesaServer", Port, "files=" + Files, "tables=" + Profile.Path + "tables", string.Join(" ", settings));
     }
 
+    /// <summary>Stops the stand-in and waits until its port is free again.</summary>
+    public void StopServer()
+    {
+        Server.Kill();
+        Server.WaitForExit();
+    }
+
     /// <summary>Back to the model and the open link that the tests start from.</summary>
     public void Reset()
     {

@@ -49,7 +49,7 @@ public class MesaOpeningTests
     [Fact]
     public void ConsoleReconnectsAfterTheServerDrops()
     {
-        mesa.Server.Kill();
+        mesa.StopServer();
         Assert.True(MesaFixture.WaitFor(() => !Com.FimInicializa, 5000));
         mesa.StartServer();
         Assert.True(MesaFixture.WaitFor(() => Com.FimInicializa, 15000));
@@ -62,7 +62,7 @@ public class MesaOpeningTests
         {
             foreach (var c in new[] { new[] { "reject=true", Norrezo.MesaMP.Resource.connRefused }, new[] { "model=v", Norrezo.MesaMP.Resource.ErroMesaId } })
             {
-                mesa.Server.Kill();
+                mesa.StopServer();
                 Assert.True(MesaFixture.WaitFor(() => !Com.FimInicializa));
                 mesa.CloseMessages();
                 mesa.StartServer(c[0]);
@@ -75,7 +75,7 @@ public class MesaOpeningTests
         }
         finally
         {
-            mesa.Server.Kill();
+            mesa.StopServer();
             mesa.StartServer();
             mesa.Reset();
         }
