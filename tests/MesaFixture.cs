@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -96,12 +97,17 @@ public class MesaFixture : IDisposable
         return (T)typeof(MesaMP).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Mesa);
     }
 
-    /// <summary>Closes the message boxes the console showed; gives their texts.</summary>
+    readonly HashSet<Form> closed = new HashSet<Form>();
+
+    /// <summary>
+    /// Closes the message boxes the console showed; gives their texts. A closed box stays
+    /// among the owned forms until its modal loop ends, so each is given once.
+    /// </summary>
     public string[] CloseMessages()
     {
         string[] t = null;
         Ui(() => {
-            var boxes = Mesa.OwnedForms.Where(f => f.GetType().Name == "MessageBoxForm").ToArray();
+            var boxes = Mesa.OwnedForms.Where(f => f.GetType().Name == "MessageBoxForm" && closed.Add(f)).ToArray();
             t = boxes.Select(f => (string)f.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).ToArray();
             foreach (Form f in boxes) f.Close();
         });

@@ -142,7 +142,8 @@ namespace Norrezo.MesaMP
         #region Indicadores
         public Form[] OpenWindows
         {
-            get { return OwnedForms; }
+            // A closed message box stays among the owned forms under Mono.
+            get { return Array.FindAll(OwnedForms, f => f.Visible); }
         }
 
         public void UpdateServico(bool ativo)
