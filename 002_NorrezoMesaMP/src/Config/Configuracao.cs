@@ -78,7 +78,7 @@ namespace Norrezo.MesaMP.Config
     }
 
     /// <summary>
-    /// Names the server gives to the PABX's resources (data/names.xml): the SIP integrations.
+    /// Names the server gives to the PABX's resources (data/nams.xml): the SIP integrations.
     /// </summary>
     public class Naming
     {
