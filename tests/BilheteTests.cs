@@ -155,8 +155,14 @@ public class BilheteTests
     }
 
     [Fact]
-    public void BillingWindowListsATableFromTheServer()
+    public void BillingWindowListsATableFromTheServerAfterItsError()
     {
+        if (Directory.Exists(Profile.Path + "tables")) Directory.Delete(Profile.Path + "tables", true);
+        string[] m = null;
+        BilheteWindow vazia = mesa.Open<BilheteWindow>();
+        Assert.True(MesaFixture.WaitFor(() => (m = mesa.CloseMessages()).Length > 0));
+        Assert.Equal(Norrezo.MesaMP.Resource.SrvNaoDisp, m[0]);
+        mesa.Ui(() => vazia.Close());
         Directory.CreateDirectory(Profile.Path + "tables");
         DataSet d = Bilhete.CreateDataSet();
         d.Tables["bil"].Rows.Add(B("2").FillRow(d.Tables["bil"].NewRow()));
@@ -174,5 +180,6 @@ public class BilheteTests
         string[] itens = null;
         mesa.Ui(() => { itens = l.Items.Cast<string>().ToArray(); w.Close(); });
         Assert.Equal(new[] { "  201< 3     14/12/2026 10:30  00:02:05  07s       5555" }, itens);
+        Assert.True(Com.FimInicializa);
     }
 }

@@ -20,6 +20,8 @@ namespace Norrezo.MesaMP.Bilhetagem
         private readonly ComboBox tabelas, filtro;
         private readonly ListBox lista;
         private DataSet tabela;
+        private NetworkClient.OnReceiveTableEvent recebe;
+        private NetworkClient.OnFinishFileEvent fim;
 
         private static readonly string[] filtros = {
             "", Bilhete.SqlFlagSet(Bilhete.Flags.Entrada), Bilhete.SqlFlagClr(Bilhete.Flags.Entrada),
@@ -40,6 +42,8 @@ namespace Norrezo.MesaMP.Bilhetagem
             tabelas.SelectedIndexChanged += (s, e) => Pede((string)tabelas.SelectedItem);
             filtro.SelectedIndexChanged += (s, e) => Lista();
             Load += (s, e) => PedeTabelas();
+            // A closed window leaves no handler on the link.
+            FormClosed += (s, e) => { if (Com.Network != null) { Com.Network.OnReceiveTable -= recebe; Com.Network.OnFinishFile -= fim; } };
         }
 
         private static string Arquivo(string nome) { return Profile.Path + "data/" + nome; }
@@ -52,7 +56,7 @@ namespace Norrezo.MesaMP.Bilhetagem
                     tabelas.Items.Add(Path.GetFileName(f));
                 return;
             }
-            Com.Network.OnReceiveTable += t => BeginInvoke(new MethodInvoker(() => tabelas.Items.Add(t)));
+            Com.Network.OnReceiveTable += recebe = t => BeginInvoke(new MethodInvoker(() => tabelas.Items.Add(t)));
             MesaMP.Mesa.ComMsgAbre("Aguarde...");
             Com.Network.Send(NetworkProtocol.Bilhete, (byte)NetProtBilhete.AskTables, null);
         }
@@ -60,7 +64,7 @@ namespace Norrezo.MesaMP.Bilhetagem
         private void Pede(string nome)
         {
             if (Configuracao.Comunicacao.Server) { Abre(nome); return; }
-            Com.Network.OnFinishFile += () => BeginInvoke(new MethodInvoker(() => Abre(nome)));
+            Com.Network.OnFinishFile += fim = () => BeginInvoke(new MethodInvoker(() => Abre(nome)));
             MesaMP.Mesa.ComMsgAbre("Aguarde...");
             Com.Network.Send(NetworkProtocol.Bilhete, (byte)NetProtBilhete.AskTable, Encoding.ASCII.GetBytes(nome));
         }

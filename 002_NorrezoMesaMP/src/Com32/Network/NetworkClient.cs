@@ -297,7 +297,7 @@ namespace Norrezo.MesaMP.Com32.Network
             switch (b)
             {
                 case NetProtBilhete.Tabela:
-                    OnReceiveTable(Encoding.ASCII.GetString(info));
+                    OnReceiveTable?.Invoke(Encoding.ASCII.GetString(info));
                     break;
 
                 case NetProtBilhete.FimTabelas:
@@ -312,7 +312,7 @@ namespace Norrezo.MesaMP.Com32.Network
 
                 case NetProtBilhete.EndFile:
                     MesaMP.Mesa.ComMsgFecha();
-                    OnFinishFile();
+                    OnFinishFile?.Invoke();
                     OnFinishFile = null;
                     break;
             }
