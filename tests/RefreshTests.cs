@@ -168,11 +168,19 @@ public class RefreshTests
         Assert.True(File.Exists(Norrezo.MesaMP.Config.Profile.Path + "data/e2prom.xml"));
 
         Chat c = mesa.Open<Chat>();
-        mesa.Command("clientdata -//");
+        ToolStripMenuItem chat = mesa.Field<ToolStripMenuItem>("chat"), bilhetes = mesa.Field<ToolStripMenuItem>("bilhetes");
+        mesa.Command("clientdata  //");
         Assert.True(MesaFixture.WaitFor(() => !NetworkClient.EnableChat && c.IsDisposed));
-        Assert.True(NetworkClient.Bilhetagem && !NetworkClient.BilPriv && !NetworkClient.ClickDireita);
+        Assert.True(!NetworkClient.Bilhetagem && !NetworkClient.BilPriv && !NetworkClient.ClickDireita);
+        // Chat off: an incoming message opens no window; neither menu item can be used.
+        Chat.ReceiveMessage(1, "Olá");
+        bool usavel = true;
+        Assert.False(MesaFixture.WaitFor(() => mesa.Mesa.OpenWindows.OfType<Chat>().Any(), 1000));
+        mesa.Ui(() => usavel = chat.Enabled || bilhetes.Enabled);
+        Assert.False(usavel);
         mesa.Command("clientdata =\\\\");
         Assert.True(MesaFixture.WaitFor(() => NetworkClient.EnableChat && NetworkClient.ClickDireita));
+        Assert.True(MesaFixture.WaitFor(() => { mesa.Ui(() => usavel = chat.Enabled && bilhetes.Enabled); return usavel; }));
     }
 
     [Fact]

@@ -33,6 +33,7 @@ namespace Norrezo.MesaMP
         private Form aguarde;
 
         private MenuStrip menu;
+        private ToolStripMenuItem chat, bilhetes;
         private Label conexao, servico, gancho, trExec, bateria, bufBil, mensagem, ring;
         private PictureBox logo, foto;
 
@@ -151,6 +152,9 @@ namespace Norrezo.MesaMP
             Ui(() => {
                 MesaStatus s = MesaStatus.Status;
                 servico.Visible = ativo && s != null;
+                // The server's flags: chat, and its call records (server mode holds its own).
+                chat.Enabled = Com32.Network.NetworkClient.EnableChat;
+                bilhetes.Enabled = Configuracao.Comunicacao.Server || Com32.Network.NetworkClient.Bilhetagem;
                 if (s != null)
                     servico.Text = (s.ServicoNoturno ? "Serviço noturno" : "Serviço diurno") + (s.ServicoAutomatico ? " (automático)" : "");
             });
@@ -229,7 +233,7 @@ namespace Norrezo.MesaMP
                 Item("Operadores", Abre<MonitorORBase>), Item("Fila", Abre<MonitorFila>)));
             menu.Items.Add(new ToolStripMenuItem("Operação", null,
                 Item("Facilidades", Abre<Facilidades>), Item(Monitoracao.MonitorResource.ll_Text, Abre<Monitoracao.LigList.LigList>),
-                Item("Chat", Abre<Monitoracao.Chat.Chat>), Item("Agenda", Abre<AgendaWindow>), Item("Bilhetes", Abre<BilheteWindow>)));
+                chat = Item("Chat", Abre<Monitoracao.Chat.Chat>), Item("Agenda", Abre<AgendaWindow>), bilhetes = Item("Bilhetes", Abre<BilheteWindow>)));
             Controls.Add(menu);
             MainMenuStrip = menu;
 

@@ -175,6 +175,7 @@ namespace Norrezo.MesaMP.Monitoracao.Chat
 
         private static void Conversa(string linha)
         {
+            if (!NetworkClient.EnableChat) return;
             Escreve(linha);
             Redesenha(true);
         }
@@ -194,7 +195,7 @@ namespace Norrezo.MesaMP.Monitoracao.Chat
             m.BeginInvoke(new MethodInvoker(() => {
                 foreach (Form f in m.OpenWindows)
                     if (f is Chat) { ((Chat)f).Atualiza(); return; }
-                if (abrir) new Chat { Owner = m }.Show();
+                if (abrir && NetworkClient.EnableChat) new Chat { Owner = m }.Show();
             }));
         }
         #endregion
