@@ -100,6 +100,9 @@ public class BilheteTests
     public void RecordLayoutsMarkTheirKind()
     {
         Assert.Equal("  201        14/12/2026 10:30                      Guarda noturna", B("3").ToString());
+        Bilhete semRamal = B("3");
+        semRamal.Ramal = "";
+        Assert.Equal("             14/12/2026 10:30                      Guarda noturna", semRamal.ToString());
         Assert.Equal("* 201  3     14/12/2026 10:30  00:02:05            5555", B("1").ToString());
         Assert.Equal("& 201  3     14/12/2026 10:30  00:02:05            5555", B("15").ToString());
         Assert.Equal("# 201  3     14/12/2026 10:30  00:02:05            5555", B("6").ToString());
@@ -152,6 +155,11 @@ public class BilheteTests
         MemoryStream m = new MemoryStream();
         using (FileStream s = File.OpenRead(dir + "c.dat")) CryptDB.DecryptStream(s, m);
         Assert.Equal("texto qualquer", System.Text.Encoding.ASCII.GetString(m.ToArray()));
+
+        // A file with no header line ends the read with an error instead of looping forever.
+        File.WriteAllText(dir + "vazio.dat", "");
+        var leitura = System.Threading.Tasks.Task.Run(() => { DataSet v = Bilhete.CreateDataSet(); string p = null; CryptDB.DecryptPwd(ref v, ref p, dir + "vazio.dat"); });
+        Assert.Throws<AggregateException>(() => leitura.Wait(5000));
     }
 
     [Fact]

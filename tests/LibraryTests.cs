@@ -104,6 +104,34 @@ public class PmodelTests
         Feed(p, new byte[] { 0xFB, 0xFE });
         Assert.Equal(Protocol.Flags.ACK, Assert.Single(flags));
     }
+
+    [Fact]
+    public void PacketsQueuedFromSeveralThreadsWhileAcksArriveAreEachSentOnce()
+    {
+        for (int round = 0; round < 20; round++)
+        {
+            var frames = new System.Collections.Concurrent.BlockingCollection<byte[]>();
+            Protocol p = new Protocol(b => frames.Add(b));
+            var seen = new List<int>();
+            Exception erro = null;
+            new Thread(() => {
+                try
+                {
+                    foreach (byte[] f in frames.GetConsumingEnumerable())
+                    {
+                        if (f.Length == 9) lock (seen) seen.Add(f[5] << 8 | f[6]);
+                        Feed(p, new byte[] { 0xFB, 0xFE });
+                    }
+                }
+                catch (Exception e) { erro = e; }
+            }) { IsBackground = true }.Start();
+            System.Threading.Tasks.Parallel.For(0, 2000, i => p.TransmitePacote(Protocol.Comandos.RXPEDREFRESH, new byte[] { (byte)(i >> 8), (byte)i }, 0));
+            MesaFixture.WaitFor(() => { lock (seen) return seen.Count >= 2000 || erro != null; });
+            frames.CompleteAdding();
+            Assert.Null(erro);
+            lock (seen) Assert.Equal(Enumerable.Range(0, 2000), seen.OrderBy(x => x));
+        }
+    }
 }
 
 public class OemTests
@@ -171,6 +199,8 @@ public class PlatformTests
         Assert.True(done.WaitOne(10000));
         recorder.Dispose();
         Assert.Equal(input.Take(16384), rec.ToArray().Take(16384));
+        // A device that is not there is refused when it is asked for.
+        Assert.ThrowsAny<Exception>(() => Platform.CreatePlayer(0x0909, fmt));
     }
 
     [Fact]

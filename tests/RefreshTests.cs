@@ -77,6 +77,13 @@ public class RefreshTests
         Spont("01 00 02");
         Spont("05 00 02 01");
         Assert.Equal(EstadosDraw.OcupadoEsperaLivre, S.Ramais[2].Estado);
+        Spont("04 00 02 01");
+        Assert.Equal(EstadosDraw.OcupadoEsperaLivre, S.Ramais[2].Estado);
+        Spont("04 00 02 00");
+        Spont("04 00 04 01");
+        Assert.Equal(EstadosDraw.Estacionado, S.Ramais[4].Estado);
+        Spont("04 00 04 00");
+        Assert.Equal(EstadosDraw.Livre, S.Ramais[4].Estado);
         Spont("00 00 02");
         Assert.Equal(EstadosDraw.ComSigame, S.Ramais[2].Estado);
     }

@@ -21,6 +21,8 @@ public class UpdaterTests
         Directory.CreateDirectory(inst + "en");
         File.WriteAllText(run + "rinfo.dat", inst);
         File.WriteAllText(upd + "update.000", "english resources");
+        File.WriteAllText(upd + "update.001", "spanish resources");
+        File.WriteAllText(inst + "oem.dll", "old oem");
         File.WriteAllBytes(upd + "update.010", new byte[5000]);
         File.WriteAllText(inst + "MesaMP.exe", "old");
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", cfg);
@@ -41,6 +43,9 @@ public class UpdaterTests
             server.Kill();
         }
         Assert.Equal("english resources", File.ReadAllText(inst + "en/MesaMP.resources.dll"));
+        // es/ did not exist yet; oem.dll (update.004) was not sent, so the installed one stays.
+        Assert.Equal("spanish resources", File.ReadAllText(inst + "es/MesaMP.resources.dll"));
+        Assert.Equal("old oem", File.ReadAllText(inst + "oem.dll"));
         Assert.Equal(5000, new FileInfo(inst + "MesaMP.exe").Length);
         Assert.False(File.Exists(run + "update.010"));
     }

@@ -195,9 +195,12 @@ namespace Updater {
                         // 2.1 faz a copia dos arquivos
                         for (var i = 0 ; i < upgradeFiles.Length  ; ++i ) { 
                             string final = Path.Combine(destino, upgradeFiles[i]);
-                            File.Delete(final);
                             string fonte = String.Format("update.{0:D3}", i);
+                            // Only a file the server sent replaces the installed one; its folder
+                            // (en/, es/) may not exist yet.
                             if ( File.Exists(fonte) ) { 
+                                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(final)));
+                                File.Delete(final);
                                 File.Move(fonte, final);
                             }
                         }

@@ -155,7 +155,8 @@ namespace Updater {
             try {
                 if (socket != null) {
                     try {
-                        socket.Shutdown(SocketShutdown.Both);
+                        // A connection the peer reset can't be shut down; it is still closed.
+                        try { socket.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
                         socket.Close();
                     }
                     finally {

@@ -408,30 +408,34 @@ namespace Norrezo.PABX {
 
     #region transmissor
     private void rxFlag(Flags flag) {
-      if (FilaTx.Count == 0) return;
-      Pacote p1 = FilaTx.Peek();
-      Comandos tipo = (Comandos)p1.Tipo;
-      Enderecos endr = (Enderecos)p1.Origem;
+      // The receive thread, the timeout and the keep-alive timer (pool threads) and the callers of
+      // TransmitePacote all reach the queue and its counters, so each holds the queue's lock.
+      lock (FilaTx) {
+        if (FilaTx.Count == 0) return;
+        Pacote p1 = FilaTx.Peek();
+        Comandos tipo = (Comandos)p1.Tipo;
+        Enderecos endr = (Enderecos)p1.Origem;
 
-      // A NACK to a keep-alive probe still shows the link is alive, so it is counted as an ACK and
-      // the probe is not retried.
-      if (tipo == Comandos.RXTESTEVIVO && flag == Flags.NACK) flag = Flags.ACK;
+        // A NACK to a keep-alive probe still shows the link is alive, so it is counted as an ACK and
+        // the probe is not retried.
+        if (tipo == Comandos.RXTESTEVIVO && flag == Flags.NACK) flag = Flags.ACK;
 
-      if (flag == Flags.NACK) {
-        // A packet is dropped after 6 NACKs or 11 timeouts. Dropping it also resets both counters
-        // for the next packet.
-        if (++NACK_control > 5) AvancaFilaTx();
-        else TxPkt();
-      }
-      else if (flag == Flags.TIMEOUT) {
-        if (++Timeout_control > 10) AvancaFilaTx();
-        else TxPkt();
-      }
-      else {
-        AvancaFilaTx();
-        // The head packet is dequeued before the handler is called, so a handler that queues a new
-        // packet can't disturb the acknowledged one.
-        if (OnDecodeFlag != null) OnDecodeFlag(flag, tipo, endr);
+        if (flag == Flags.NACK) {
+          // A packet is dropped after 6 NACKs or 11 timeouts. Dropping it also resets both counters
+          // for the next packet.
+          if (++NACK_control > 5) AvancaFilaTx();
+          else TxPkt();
+        }
+        else if (flag == Flags.TIMEOUT) {
+          if (++Timeout_control > 10) AvancaFilaTx();
+          else TxPkt();
+        }
+        else {
+          AvancaFilaTx();
+          // The head packet is dequeued before the handler is called, so a handler that queues a new
+          // packet can't disturb the acknowledged one.
+          if (OnDecodeFlag != null) OnDecodeFlag(flag, tipo, endr);
+        }
       }
     }
     private void OnTimeoutEvent(object source, ElapsedEventArgs e) {
@@ -445,15 +449,17 @@ namespace Norrezo.PABX {
     /// </summary>
     public void ShutdownTransmitter() {
       timeout.Enabled = false;
-      FilaTx.Clear();
+      lock (FilaTx) FilaTx.Clear();
     }
 
     public void TransmitePacote(Comandos tipo, byte[] info, Enderecos origem) {
       // Only the queue head is ever on the wire. A new packet is sent right away only when the
       // queue was empty. Otherwise it goes out when AvancaFilaTx removes the packets ahead of it.
-      FilaTx.Enqueue(new Pacote((byte)tipo, info, (ushort)origem));
-      if (FilaTx.Count == 1)
-        TxPkt();
+      lock (FilaTx) {
+        FilaTx.Enqueue(new Pacote((byte)tipo, info, (ushort)origem));
+        if (FilaTx.Count == 1)
+          TxPkt();
+      }
     }
 
     /// <summary>

@@ -80,7 +80,7 @@ namespace Norrezo.MesaMP.Bilhetagem
 				s.Append(' ');
 				// Night-service lines keep only extension and date, padded so the date lines up
 				// with ordinary records.
-				string z = "   " + Ramal;
+				string z = "    " + Ramal;
 				s.Append(z.Substring(z.Length - 4));
 				s.Append("        ");
 				s.Append(Data.ToString("dd/MM/yyyy HH:mm"));

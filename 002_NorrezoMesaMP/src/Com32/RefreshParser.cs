@@ -495,9 +495,9 @@ namespace Norrezo.MesaMP.Com32
                 MesaStatus.Status.Ramais[s.porta].Estacionado = true;
             }
             ParserLivre(s.porta);
-            // Applied after ParserLivre, so this record always shows Estacionado whatever the
-            // other flags, and even when the flag was just cleared.
-            AtualizaRamais(EstadosDraw.Estacionado, s.porta);
+            // Redraws the state ParserLivre worked out from all the flags: Estacionado only while
+            // parked and no higher flag or busy-with-hold state applies.
+            AtualizaRamais(MesaStatus.Status.Ramais[s.porta].Estado, s.porta);
             return s.espontanea ? 3 : 2;
         }
 

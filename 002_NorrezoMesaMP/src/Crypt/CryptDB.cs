@@ -58,7 +58,10 @@ namespace Norrezo.MesaMP.Crypt
             ICryptoTransform decryptor = p.CreateDecryptor();
             CryptoStream cStream = new CryptoStream(input, decryptor, CryptoStreamMode.Read);
             byte[] byteArray = new byte[len];
-             cStream.Read(byteArray, 0, byteArray.Length);
+            // A read may return fewer bytes than asked for, so it goes on until the XML is whole.
+            int n = 0, r;
+            while (n < byteArray.Length && (r = cStream.Read(byteArray, n, byteArray.Length - n)) > 0)
+                n += r;
             output.Write(byteArray, 0, byteArray.Length);
         }
 
@@ -119,7 +122,15 @@ namespace Norrezo.MesaMP.Crypt
             StringBuilder sb = new StringBuilder();
             int readChar;
             while((readChar = inputStream.ReadByte()) != 0x0a)
+            {
+                // The file ended before the password line did.
+                if (readChar == -1)
+                {
+                    inputStream.Close();
+                    throw new EndOfStreamException();
+                }
                 sb.Append((char)readChar);
+            }
             paswd = sb.ToString();
 
             MemoryStream outputstream = new MemoryStream();

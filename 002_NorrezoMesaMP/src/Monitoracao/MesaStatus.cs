@@ -76,9 +76,9 @@ namespace Norrezo.MesaMP.Monitoracao {
         /// </summary>
         public static void Load() {
             XmlSerializer deserializer = new XmlSerializer(typeof(MesaStatus));
-            System.IO.FileStream file = new System.IO.FileStream(FileName, System.IO.FileMode.Open);
-            Status = deserializer.Deserialize(file) as MesaStatus;
-            file.Close();
+            using (System.IO.FileStream file = new System.IO.FileStream(FileName, System.IO.FileMode.Open)) {
+                Status = deserializer.Deserialize(file) as MesaStatus;
+            }
 
             // Operator flags are never restored from the file. They are cleared for every
             // extension and trunk after loading.

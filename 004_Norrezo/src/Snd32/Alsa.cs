@@ -141,7 +141,7 @@ namespace Norrezo.Snd32 {
         }
 
         [DllImport(asound)]  
-        public static extern void snd_pcm_open(out IntPtr pcm, string name, snd_pcm_stream_t stream, int mode);
+        public static extern int snd_pcm_open(out IntPtr pcm, string name, snd_pcm_stream_t stream, int mode);
     
         [DllImport(asound)]       
         public static extern void snd_pcm_close(IntPtr pcm);   
@@ -194,6 +194,13 @@ namespace Norrezo.Snd32 {
         /// </summary>
         [DllImport(asound)]
         public static extern int snd_pcm_wait(IntPtr pcm, int timeout);
+
+        /// <summary>
+        /// Brings the device back after an underrun, overrun or suspend (err is the negative
+        /// result of the failed transfer); 0 when it did, else the error.
+        /// </summary>
+        [DllImport(asound)]
+        public static extern int snd_pcm_recover(IntPtr pcm, int err, int silent);
 
         // Since alloca cannot be a DLLImport, let's implement our own.
         public static void snd_pcm_hw_params_alloca(out IntPtr ptr) {             

@@ -15,11 +15,14 @@ namespace Norrezo.Snd32 {
         protected Thread thread = null;
 
         public AlsaBase(int deviceIndex, WaveFormat format, Alsa.snd_pcm_stream_t direction, int bufferSize) {
+            // The format is checked before the device is opened, so an unsupported one leaves no
+            // device open.
+            Alsa.snd_wave_format fmt = new Alsa.snd_wave_format(format);
             // Opens the device
-            Alsa.snd_pcm_open(out handle, DeviceName(deviceIndex), direction, 0);
+            if (Alsa.snd_pcm_open(out handle, DeviceName(deviceIndex), direction, 0) < 0)
+                throw new Exception(string.Format("Can't open sound device {0}", DeviceName(deviceIndex)));
 
             // Configures the device
-            Alsa.snd_wave_format fmt = new Alsa.snd_wave_format(format);
             // Allocates hw params
             IntPtr param;
             // Order matters: any loads the full configuration space, the set calls narrow it,
@@ -29,14 +32,20 @@ namespace Norrezo.Snd32 {
             Alsa.snd_pcm_hw_params_any(handle, param);
             // Interleaved read/write access is the mode snd_pcm_writei and snd_pcm_readi work
             // with.
-            Alsa.snd_pcm_hw_params_set_access(handle, param, Alsa.snd_pcm_access_t.SND_PCM_ACCESS_RW_INTERLEAVED);
-            Alsa.snd_pcm_hw_params_set_format(handle, param, fmt.format);
-            Alsa.snd_pcm_hw_params_set_channels(handle, param, fmt.channels);
+            int err = Alsa.snd_pcm_hw_params_set_access(handle, param, Alsa.snd_pcm_access_t.SND_PCM_ACCESS_RW_INTERLEAVED);
+            if (err >= 0) err = Alsa.snd_pcm_hw_params_set_format(handle, param, fmt.format);
+            if (err >= 0) err = Alsa.snd_pcm_hw_params_set_channels(handle, param, fmt.channels);
             Alsa.snd_pcm_hw_params_set_rate_near(handle, param, ref fmt.rate, 0);
             // Sets all the params
-            Alsa.snd_pcm_hw_params(handle, param);
+            if (err >= 0) err = Alsa.snd_pcm_hw_params(handle, param);
             // Frees the allocated resources
             Alsa.snd_pcm_hw_params_free(param);
+            // A device that refuses the access, format or channel count is closed again.
+            if (err < 0) {
+                Alsa.snd_pcm_close(handle);
+                handle = IntPtr.Zero;
+                throw new Exception(string.Format("Sound device {0} refused the format (error {1})", DeviceName(deviceIndex), err));
+            }
 
             // here, bits_per_frame informs the total number of bits per samples
             // in a sound buffer. For example, a 8-bit stereo sample has 16 bits_per_frame,

@@ -27,6 +27,11 @@ namespace Norrezo.Snd32 {
         /// once.
         /// </summary>
         private AutoResetEvent resetEvent = new AutoResetEvent(true);
+        /// <summary>
+        /// Set when the last recording ended on an error the device could not recover from, so
+        /// audioBuffer does not hold a whole batch.
+        /// </summary>
+        public bool Failed;
 
         // Class constructor
         public AlsaBuffer(IntPtr dev, int size, long bpf) {
@@ -91,10 +96,11 @@ namespace Norrezo.Snd32 {
                             // update this address whenever audiobuffer is updated
                             Marshal.Copy(audioBuffer, pos, data, (audioBuffer.Length - pos));               
                             
-                            // The result counts frames, not bytes. A negative value ends the
-                            // worker, and the finally block still releases any waiter.
+                            // The result counts frames, not bytes. A negative value (an underrun)
+                            // recovers the device and writes again; one that can't be recovered
+                            // ends the worker, and the finally block still releases any waiter.
                             bytes  = (int)Alsa.snd_pcm_writei(device, data, frames);
-                            if (bytes < 0) return; // writing failed, exit thread
+                            if (bytes < 0 && (bytes = Alsa.snd_pcm_recover(device, bytes, 1)) < 0) return; // writing failed, exit thread
                             
                             frames -= bytes; // remove number of frames written
                             // Frames back to bytes: 100 frames at 32 bits per frame advance pos by
@@ -114,6 +120,7 @@ namespace Norrezo.Snd32 {
         public void Record() {
             lock (this) {
                 resetEvent.Reset();
+                Failed = false;
                 thread = new Thread(() => {
                     try {
                         // reads device and store results on ALSA buffer
@@ -123,11 +130,15 @@ namespace Norrezo.Snd32 {
                         while (frames > 0) {
                             bytes = (int)Alsa.snd_pcm_readi(device, data, frames);
                             // A return of -11 or a short read waits up to 1000 ms. Frames from a
-                            // short read are still copied below. Any other negative value ends the
-                            // worker.
+                            // short read are still copied below. Any other negative value (an
+                            // overrun) recovers the device and reads again; one that can't be
+                            // recovered marks the buffer Failed and ends the worker.
                             if ( (bytes == -11) || ( (bytes >= 0) && (bytes < frames))) {
                                 Alsa.snd_pcm_wait(device, 1000); // buffer not ready, wait more
-                            } else if (bytes < 0) return; // error, exists thread
+                            } else if (bytes < 0 && (bytes = Alsa.snd_pcm_recover(device, bytes, 1)) < 0) {
+                                Failed = true;
+                                return; // error, exists thread
+                            }
                             if (bytes > 0) { 
                                 // For example, 8192 frames at 16 bits per frame gives 16384 bytes.
                                 int sbytes = (int)(bytes*bits_per_frame/8);

@@ -41,6 +41,8 @@ namespace Norrezo.Snd32 {
             while (!finished) {
                 Ping.Wait(); // wait for all sound to be captured
                 AlsaBuffer.Swap(ref Ping, ref Pong); // swap buffers
+                // A batch cut short by a device error is not handed on, and recording ends.
+                if (Pong.Failed) break;
                 Ping.Record(); // starts recording next batch
                 // Pong holds the finished batch while Ping records the next. The handler can set
                 // finished to end the loop.
