@@ -81,10 +81,9 @@ namespace Norrezo.MesaMP.Crypt
 
         internal static void Decrypt(ref DataSet db, string filename)
         {
-            FileStream inputStream = new FileStream(filename, FileMode.Open);
             MemoryStream outputstream = new MemoryStream();
-            DecryptStream(inputStream, outputstream);
-            inputStream.Close();
+            using (FileStream inputStream = new FileStream(filename, FileMode.Open))
+                DecryptStream(inputStream, outputstream);
 
             outputstream.Seek(0, SeekOrigin.Begin);
             db.ReadXml(outputstream);
@@ -117,25 +116,22 @@ namespace Norrezo.MesaMP.Crypt
         }
         internal static void DecryptPwd(ref DataSet db, ref string paswd, string filename)
         {
-            FileStream inputStream = new FileStream(filename, FileMode.Open);
-
-            StringBuilder sb = new StringBuilder();
-            int readChar;
-            while((readChar = inputStream.ReadByte()) != 0x0a)
-            {
-                // The file ended before the password line did.
-                if (readChar == -1)
-                {
-                    inputStream.Close();
-                    throw new EndOfStreamException();
-                }
-                sb.Append((char)readChar);
-            }
-            paswd = sb.ToString();
-
             MemoryStream outputstream = new MemoryStream();
-            DecryptStream(inputStream, outputstream);
-            inputStream.Close();
+            using (FileStream inputStream = new FileStream(filename, FileMode.Open))
+            {
+                StringBuilder sb = new StringBuilder();
+                int readChar;
+                while((readChar = inputStream.ReadByte()) != 0x0a)
+                {
+                    // The file ended before the password line did.
+                    if (readChar == -1)
+                        throw new EndOfStreamException();
+                    sb.Append((char)readChar);
+                }
+                paswd = sb.ToString();
+
+                DecryptStream(inputStream, outputstream);
+            }
 
             outputstream.Seek(0, SeekOrigin.Begin);
             db.ReadXml(outputstream);

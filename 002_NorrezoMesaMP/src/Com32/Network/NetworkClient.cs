@@ -118,6 +118,7 @@ namespace Norrezo.MesaMP.Com32.Network
             {
                 MesaMP.Mesa.StartReconnectTimer();
             }
+            ProcessFile((byte)NetProtFile.End, null);
             MesaMP.Mesa.FechaComunicacao();
         }
 
@@ -164,6 +165,11 @@ namespace Norrezo.MesaMP.Com32.Network
             switch (p)
             {
                 case NetProtFile.Begin:
+                    // A file still open from a transfer that never ended is closed first.
+                    if (receiver != null)
+                    {
+                        receiver.Close();
+                    }
                     string file = ResolveReceivedFile(Encoding.ASCII.GetString(info));
                     if (file == null)
                     {
