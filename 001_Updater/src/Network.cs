@@ -4,7 +4,7 @@ using System.Net.Sockets;
 using System.Threading;
 
 namespace Updater {
-    public enum NetworkProtocol : int
+    public enum NetworkProtocol
     {
         Mesa = 0,   // significa que a informação se refere a atualização das mesas
         File,       // significa que o pacote pertence a transmissão de um arquivo
@@ -44,12 +44,10 @@ namespace Updater {
 
     class MesaClient {
         private const byte Head = 0x5A, Tail = 0xA5;
-        private enum Estados : int {
+        private enum Estados {
             Head = 0, AddH, AddL, Tipo, Id, LenH, LenL, Info, Tail
         };
 
-        private OnDataEvent onDataHandler;
-        private OnDisconnectEvent onDisconnectHandler;
         private byte[] receiveBuffer = new byte[1500];
         private Socket socket;
         private volatile Boolean isRunning = false;
@@ -57,60 +55,15 @@ namespace Updater {
         private Estados Estado;
         private int index;
 
-        internal event OnDataEvent OnData
-        {
-            add
-            {
-                OnDataEvent oldEvent = onDataHandler, newEvent;
-                do
-                {
-                    newEvent = oldEvent;
-                    newEvent = (OnDataEvent)Delegate.Combine(newEvent, value);
-                    oldEvent = Interlocked.CompareExchange(ref onDataHandler, newEvent,oldEvent);
-                } while ((object)oldEvent != (object)newEvent);
-            }
-            remove
-            {
-                OnDataEvent oldEvent = onDataHandler, newEvent;
-                do
-                {
-                    newEvent = oldEvent;
-                    newEvent = (OnDataEvent)Delegate.Remove(newEvent, value);
-                    oldEvent = Interlocked.CompareExchange(ref onDataHandler, newEvent,oldEvent);
-                } while ((object)oldEvent != (object)newEvent);
-            }
-        }
-
-        internal event OnDisconnectEvent OnDisconnect
-        {
-            add
-            {
-                OnDisconnectEvent oldEvent = onDisconnectHandler, newEvent;
-                do
-                {
-                    newEvent = oldEvent;
-                    newEvent = (OnDisconnectEvent)Delegate.Combine(newEvent, value);
-                    oldEvent = Interlocked.CompareExchange(ref onDisconnectHandler, newEvent,oldEvent);
-                } while ((object)oldEvent != (object)newEvent);
-            }
-            remove
-            {
-                OnDisconnectEvent oldEvent = onDisconnectHandler, newEvent;
-                do
-                {
-                    newEvent = oldEvent;
-                    newEvent = (OnDisconnectEvent)Delegate.Remove(newEvent, value);
-                    oldEvent = Interlocked.CompareExchange(ref onDisconnectHandler, newEvent,oldEvent);
-                } while ((object)oldEvent != (object)newEvent);
-            }
-        }
+        internal event OnDataEvent OnData;
+        internal event OnDisconnectEvent OnDisconnect;
 
         internal int Connect(string address, int port) {
             try {
                 if (socket != null) {
                     Disconnect();
                 }
-                socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.Connect(address, port);
                 socket.BeginReceive(receiveBuffer, 0, receiveBuffer.Length, SocketFlags.None, new AsyncCallback(receivedData), this);
             }
@@ -162,8 +115,8 @@ namespace Updater {
                     finally {
                         socket = null;
                     }
-                    if (onDisconnectHandler != null) 
-                        onDisconnectHandler.Invoke();
+                    if (OnDisconnect != null) 
+                        OnDisconnect.Invoke();
                 }
             }
             catch { }
@@ -210,7 +163,7 @@ namespace Updater {
                         Estado = Estados.Id;
                         break;
                     case Estados.Id:
-                        Packet.Id = (byte)b;
+                        Packet.Id = b;
                         Estado = Estados.LenH;
                         break;
                     case Estados.LenH:
@@ -229,8 +182,8 @@ namespace Updater {
                             Estado = Estados.Tail;
                         break;
                     case Estados.Tail:
-                        if( b == Tail && onDataHandler != null )
-                            onDataHandler.Invoke(Packet);
+                        if( b == Tail && OnData != null )
+                            OnData.Invoke(Packet);
                         Estado = Estados.Head;
                         break;
                 }
