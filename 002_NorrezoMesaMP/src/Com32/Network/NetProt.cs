@@ -75,31 +75,7 @@ namespace Norrezo.MesaMP.Com32.Network
 		private readonly ClientSocket socket;
 		public string RemoteAddress { get { return socket.RemoteAddress; } }
 		
-		private NetworkPacketEvent cg;
-		/// <summary>
-		/// Subscriptions are combined with a CompareExchange retry loop, so concurrent add or
-		/// remove calls do not lose handlers.
-		/// </summary>
-		public event NetworkPacketEvent OnNetworkPacket {
-			add {
-				NetworkPacketEvent tempDel = cg;
-				NetworkPacketEvent b;
-				do {
-					b = tempDel;
-					NetworkPacketEvent c = (NetworkPacketEvent) Delegate.Combine(b, value);
-					tempDel = Interlocked.CompareExchange<NetworkPacketEvent>(ref cg, c, b);
-					} while ((object)tempDel != (object)b);
-				}
-			remove {
-				NetworkPacketEvent tempDel = cg;
-				NetworkPacketEvent b;
-				do {
-					b = tempDel;
-					NetworkPacketEvent c = (NetworkPacketEvent) Delegate.Remove(b, value);
-					tempDel = Interlocked.CompareExchange<NetworkPacketEvent>(ref cg, c, b);
-					} while ((object)tempDel != (object)b);
-				}
-			}
+		public event NetworkPacketEvent OnNetworkPacket;
 
 		public NetProt(ClientSocket sock) {
 			socket=sock;
@@ -124,9 +100,9 @@ namespace Norrezo.MesaMP.Com32.Network
 		/// Decoder state is kept between reads, so one frame may arrive split across several OnRead
 		/// calls.
 		/// </summary>
-		private void OnReceiveData(ClientSocket socket,byte [] text) {
-			foreach(byte b in text) {
-				if((int)Estado>(int)Estados.Tail)
+		private void OnReceiveData(ClientSocket socket,byte [] data) {
+			foreach(byte b in data) {
+				if(Estado>Estados.Tail)
 					Estado=Estados.Head;
 				Decode[(int)Estado](b);
 				}
@@ -193,7 +169,7 @@ namespace Norrezo.MesaMP.Com32.Network
 		/// </summary>
 		private void DecodeTail(byte b) {
 			if(b==NetTail)
-				cg(this);
+				OnNetworkPacket(this);
 			Estado=Estados.Head;
 			}
 		
