@@ -24,12 +24,7 @@ namespace Norrezo.MesaMP.Com32.Network
         private bool manual;
 
         #region Eventos
-        event DecodePacketEvent dh;
-        public event DecodePacketEvent OnMesaMessage
-        {
-            add { dh += value; }
-            remove { dh -= value; }
-        }
+        public event DecodePacketEvent OnMesaMessage;
         #endregion
 
         #region Config Mesa
@@ -141,10 +136,10 @@ namespace Norrezo.MesaMP.Com32.Network
         private void OnMessage(NetProt decoder)
         {
             MesaMP.Mesa.StopReconnectTimer();
-            NetworkProtocol prot = decoder.Tipo;
-            if ((int)prot < 7)
+            NetworkProtocol tipo = decoder.Tipo;
+            if (tipo < NetworkProtocol.End)
             {
-                Decoders[(int)prot](decoder.Id, decoder.Info);
+                Decoders[(int)tipo](decoder.Id, decoder.Info);
             }
         }
 
@@ -152,9 +147,9 @@ namespace Norrezo.MesaMP.Com32.Network
 
         private void ProcessMesa(byte tipo, byte[] info)
         {
-            if (dh != null)
+            if (OnMesaMessage != null)
             {
-                dh(Protocol.Enderecos.BROADCAST, (Protocol.Comandos)tipo, info);
+                OnMesaMessage(Protocol.Enderecos.BROADCAST, (Protocol.Comandos)tipo, info);
             }
         }
 
@@ -217,10 +212,10 @@ namespace Norrezo.MesaMP.Com32.Network
                 case NetProtOpen.Setup:             //Solicitacao Setup
                     OpenAnswer = -1;
                     int ID = Protocol.cPorta(info[0], info[1]);
-                    Bilhetagem = info[2] != (byte)' ';
-                    BilPriv = info[2] == (byte)'=';
-                    ClickDireita = info[3] == (byte)'\\';
-                    EnableChat = info[4] == (byte)'\\';
+                    Bilhetagem = info[2] != NetProt.SemBil;
+                    BilPriv = info[2] == NetProt.BilPriv;
+                    ClickDireita = info[3] == NetProt.True;
+                    EnableChat = info[4] == NetProt.True;
                     StringBuilder extensao = new StringBuilder();
                     for (int i = 5; i < info.Length; ++i)
                     {
@@ -233,20 +228,20 @@ namespace Norrezo.MesaMP.Com32.Network
                     break;
 
                 case NetProtOpen.VersionInfo:
-                    if ((info[0] == (byte)'v' && Vals.Pabx == Model.XIP230) ||
-                        (info[0] == (byte)'g' && Vals.Pabx == Model.XIP220GIGA) ||
-                        (info[0] == (byte)'G' && Vals.Pabx == Model.XIP220GIGAL) ||
-                        (info[0] == (byte)'V' && Vals.Pabx == Model.XIP270) ||
-                        (info[0] == (byte)'x' && Vals.Pabx == Model.XIP500) ||
-                        (info[0] == (byte)'X' && Vals.Pabx == Model.XIP220) ||
-                        (info[0] == (byte)'n' && Vals.Pabx == Model.XIP240) ||
-                        (info[0] == (byte)'i' && Vals.Pabx == Model.XT100) ||
-                        (info[0] == (byte)'I' && Vals.Pabx == Model.XT160) ||
-                        (info[0] == (byte)'s' && Vals.Pabx == Model.XT320) ||
-                        (info[0] == (byte)'N' && Vals.Pabx == Model.XIP230LITE) ||
-                        (info[0] == (byte)'L' && Vals.Pabx == Model.XIP220LITE) ||
-                        (info[0] == (byte)'s' && Vals.Pabx == Model.XIP220GSMLITE) ||
-                        (info[0] == (byte)'S' && Vals.Pabx == Model.XIP220GSM)
+                    if ((info[0] == NetProt.IDXT74IP && Vals.Pabx == Model.XIP230) ||
+                        (info[0] == NetProt.IDG703 && Vals.Pabx == Model.XIP220GIGA) ||
+                        (info[0] == NetProt.IDG703E && Vals.Pabx == Model.XIP220GIGAL) ||
+                        (info[0] == NetProt.IDXIP270 && Vals.Pabx == Model.XIP270) ||
+                        (info[0] == NetProt.IDXIP500 && Vals.Pabx == Model.XIP500) ||
+                        (info[0] == NetProt.IDXIP220 && Vals.Pabx == Model.XIP220) ||
+                        (info[0] == NetProt.IDXIP240 && Vals.Pabx == Model.XIP240) ||
+                        (info[0] == NetProt.IDXT100 && Vals.Pabx == Model.XT100) ||
+                        (info[0] == NetProt.IDXT160 && Vals.Pabx == Model.XT160) ||
+                        (info[0] == NetProt.IDXT320 && Vals.Pabx == Model.XT320) ||
+                        (info[0] == NetProt.IDXT74LITE && Vals.Pabx == Model.XIP230LITE) ||
+                        (info[0] == NetProt.IDXIP220LITE && Vals.Pabx == Model.XIP220LITE) ||
+                        (info[0] == NetProt.IDGSMLITE && Vals.Pabx == Model.XIP220GSMLITE) ||
+                        (info[0] == NetProt.IDGSM4 && Vals.Pabx == Model.XIP220GSM)
                         )
                     {
                         StringBuilder Version = new StringBuilder();
@@ -331,19 +326,18 @@ namespace Norrezo.MesaMP.Com32.Network
             switch (u)
             {
                 case NetProtUpdate.ClientData:
-                    Bilhetagem = info[0] != (byte)' ';
-                    BilPriv = info[0] == (byte)'=';
-                    ClickDireita = info[1] == (byte)'\\';
-                    EnableChat = info[2] == (byte)'\\';
+                    Bilhetagem = info[0] != NetProt.SemBil;
+                    BilPriv = info[0] == NetProt.BilPriv;
+                    ClickDireita = info[1] == NetProt.True;
+                    EnableChat = info[2] == NetProt.True;
                     if (!EnableChat)
                     {
                         Form[] janelas = MesaMP.Mesa.OpenWindows;
-                        MethodInvoker mtd = null;
                         for (int i = 0; i < janelas.Length; ++i)
                         {
                             if (janelas[i] is Monitoracao.Chat.Chat)
                             {
-                                janelas[i].Invoke(mtd == null ? mtd = delegate() { janelas[i].Close(); } : mtd);
+                                janelas[i].Invoke(new MethodInvoker(janelas[i].Close));
                             }
                         }
                     }
