@@ -198,9 +198,9 @@ namespace Norrezo.MesaMP.Com32
                         }
 
                         RefreshStruct rs = new RefreshStruct(porta, espontaneo, info, i, size);
-                        // Must match the table length (47 entries); a command byte of 47 or more
-                        // jumps to the end of the packet instead of indexing past the table.
-                        if ((int)rc < 47)
+                        // A command byte past the end of the table jumps to the end of the packet
+                        // instead of indexing past it.
+                        if ((int)rc < pFunc.Length)
                         {
                             i += pFunc[(int)rc](rs);
                         }
@@ -220,14 +220,11 @@ namespace Norrezo.MesaMP.Com32
             // spontaneous updates rely on the single-cell redraws the handlers already did.
             if (!espontaneo)
             {
-                MethodInvoker d = null;
                 foreach (Form f in Norrezo.MesaMP.MesaMP.Mesa.OpenWindows)
                 {
                     if (f is MonitorKs || f is MonitorRPG)
                     {
-                        var c = f;
-                        d = () => ((MonitorRamBase)c).RefreshList();
-                        f.Invoke(d);
+                        f.Invoke(new MethodInvoker(((MonitorRamBase)f).RefreshList));
                     }
                 }
             }
@@ -367,7 +364,7 @@ namespace Norrezo.MesaMP.Com32
             // with a free hold.
             int a = Norrezo.PABX.Protocol.cPorta(s.Info[s.offset + 2], s.Info[s.offset + 3]);
 
-            if (a == 0xFFFF)
+            if (a == Protocol.INVALIDO)
             {
 	            pROCUPESPLIVRE(s);
             }
@@ -419,7 +416,7 @@ namespace Norrezo.MesaMP.Com32
                             sb = new StringBuilder();
                             sb.Append(Resource.RSendoChamRech);
                         }
-                        else if (p == 0xFFFB)
+                        else if (p == (int)Protocol.Enderecos.CONFERENCIA)
                         {
                             sb = new StringBuilder();
                             sb.Append(Resource.RSendoChamConfer);
@@ -673,7 +670,7 @@ namespace Norrezo.MesaMP.Com32
             // Second port of the call: 0xFFFB marks a conference; a trunk port value also marks
             // the other trunk as talking.
             int com = Norrezo.PABX.Protocol.cPorta(s.Info[s.offset + 2], s.Info[s.offset + 3]);
-            if (com == 0xFFFB)
+            if (com == (int)Protocol.Enderecos.CONFERENCIA)
             {
                 AtualizaTroncos(EstadosDraw.Conferencia, s.porta);
             }
@@ -778,7 +775,7 @@ namespace Norrezo.MesaMP.Com32
                     {
                         if (u >= s.tamanho)
                         {
-                            MesaStatus.Status.FilaTotal[i].Fila[j] = 0xFFFF;
+                            MesaStatus.Status.FilaTotal[i].Fila[j] = Protocol.INVALIDO;
                         }
                         else
                         {
@@ -913,7 +910,7 @@ namespace Norrezo.MesaMP.Com32
             {
                 AtualizaRamais(EstadosDraw.Conferencia, s.porta);
             }
-            else if (s.porta >= Vals.NRamaisTotal && s.porta < Vals.NRamaisTotal + Vals.NTroncosTotal && s.porta != 0xFFFF)
+            else if (s.porta >= Vals.NRamaisTotal && s.porta < Vals.NRamaisTotal + Vals.NTroncosTotal && s.porta != Protocol.INVALIDO)
             {
                 AtualizaTroncos(EstadosDraw.Conferencia, s.porta - Vals.NRamaisTotal);
             }
@@ -1042,7 +1039,7 @@ namespace Norrezo.MesaMP.Com32
             }
             else
             {
-                if (s.porta >= Vals.NRamaisTotal && s.porta < Vals.NRamaisTotal + Vals.NTroncosTotal && s.porta != 0xFFFF)
+                if (s.porta >= Vals.NRamaisTotal && s.porta < Vals.NRamaisTotal + Vals.NTroncosTotal && s.porta != Protocol.INVALIDO)
                 {
                     int t = s.porta - Vals.NRamaisTotal;
                     MesaStatus.Status.Troncos[t].Estado = EstadosDraw.None;
@@ -1109,7 +1106,7 @@ namespace Norrezo.MesaMP.Com32
                     MesaStatus.Status.Ramais[atendendo].Atendedor = true;
                     RefreshRam(atendendo);
                 }
-                else if (atendendo == 0xFFFB)
+                else if (atendendo == (int)Protocol.Enderecos.CONFERENCIA)
                 {
                     AtualizaRamais(EstadosDraw.Conferencia, q);
                 }
@@ -1120,7 +1117,7 @@ namespace Norrezo.MesaMP.Com32
                 {
                     if (fi >= max)
                     {
-                        MesaStatus.Status.FilaAT[i].Porta = 0xFFFF;
+                        MesaStatus.Status.FilaAT[i].Porta = Protocol.INVALIDO;
                     }
                     else
                     {
@@ -1129,7 +1126,6 @@ namespace Norrezo.MesaMP.Com32
                     }
                 }
 
-                MethodInvoker mi = null;
                 foreach (Form f in Norrezo.MesaMP.MesaMP.Mesa.OpenWindows)
                 {
                     if (f is MonitorFila)
@@ -1138,9 +1134,7 @@ namespace Norrezo.MesaMP.Com32
                         // already on it.
                         if (f.InvokeRequired)
                         {
-                            var temp = f;
-                            mi = () => temp.Refresh();
-                            f.Invoke(mi);
+                            f.Invoke(new MethodInvoker(f.Refresh));
                         }
                         else
                         {

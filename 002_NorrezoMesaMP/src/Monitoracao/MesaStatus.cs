@@ -112,7 +112,7 @@ namespace Norrezo.MesaMP.Monitoracao {
                             // 65535 marks an empty slot and is skipped. Filled slots are packed,
                             // so j = 8 + 2 × (number of waiting ports), and that length is passed
                             // on.
-                            if (f.Fila[k] != 65535) {
+                            if (f.Fila[k] != Protocol.INVALIDO) {
                                 buf[j++] = Norrezo.PABX.Protocol.cPortaH(f.Fila[k]);
                                 buf[j++] = Norrezo.PABX.Protocol.cPortaL(f.Fila[k]);
                             }
@@ -135,16 +135,10 @@ namespace Norrezo.MesaMP.Monitoracao {
             if (myState == EstadosDraw.OcupadoEsperaLivre || myState == EstadosDraw.OcupadoEsperaOcupada) {
                 Mesa.AtualizaGancho(true);
             }
-            MethodInvoker a = null;
-            Form frm;
-            // A window created on another thread is refreshed through Invoke. The delegate is
-            // built once and reused for every window that needs Invoke.
-            foreach (Form p in Mesa.OpenWindows) {
-                frm = p;
+            // A window created on another thread is refreshed through Invoke.
+            foreach (Form frm in Mesa.OpenWindows) {
                 if (frm.InvokeRequired) {
-                    // The delegate captures the variable frm, not its value. Invoke blocks until
-                    // the call finishes, so frm still points at the current window when it runs.
-                    frm.Invoke(a = a ?? new MethodInvoker(delegate() { frm.Refresh(); }));
+                    frm.Invoke(new MethodInvoker(frm.Refresh));
                 }
                 else {
                     frm.Refresh();
@@ -182,19 +176,14 @@ namespace Norrezo.MesaMP.Monitoracao {
             /// with no handle yet makes it throw.
             /// </summary>
             public void ResetAllAtendedor() {
-                MethodInvoker a;
                 for (int i = 0; i < Vals.NRamaisTotal; i++) {
                     if (Ramal[i].Atendedor) {
                         Ramal[i].Atendedor = false;
-                        // The delegate is rebuilt for each extension because it captures i and f.
-                        // Invoke is synchronous, so both still hold the current values when it
-                        // runs.
-                        a = null;
-                        Form f;
-                        foreach (Form p in Mesa.OpenWindows) {
-                            f = p;
+                        // The delegate captures i; Invoke is synchronous, so i still holds the
+                        // current extension when it runs.
+                        foreach (Form f in Mesa.OpenWindows) {
                             if (f is MonitorRamBase) {
-                                f.Invoke(a = a ?? new MethodInvoker(delegate() { (f as MonitorRamBase).SingleDraw(i); }));
+                                f.Invoke(new MethodInvoker(delegate() { (f as MonitorRamBase).SingleDraw(i); }));
                             }
                         }
                     }
@@ -212,7 +201,7 @@ namespace Norrezo.MesaMP.Monitoracao {
                 /// </summary>
                 public RamalContainer(int fisico) {
                     String num = InterfacePabx.Eeprom.NumFlex.GetNum(fisico);
-                    if (InterfacePabx.Eeprom.NumFlex.GetIndex(num) == 65535) {
+                    if (InterfacePabx.Eeprom.NumFlex.GetIndex(num) == Protocol.INVALIDO) {
                         this.Estado = EstadosDraw.None;
                     }
                     else {
@@ -256,16 +245,12 @@ namespace Norrezo.MesaMP.Monitoracao {
             }
 
             public void ResetAllAtendedor() {
-                MethodInvoker a;
                 for (int i = 0; i < Vals.NTroncosTotal; i++) {
                     if (Tronco[i].Atendedor) {
                         Tronco[i].Atendedor = false;
-                        a = null;
-                        Form f;
-                        foreach (Form p in Mesa.OpenWindows) {
-                            f = p;
+                        foreach (Form f in Mesa.OpenWindows) {
                             if (f is MonitorTrBase) {
-                                f.Invoke(a = a ?? new MethodInvoker(delegate() { (f as MonitorTrBase).SingleDraw(i); }));
+                                f.Invoke(new MethodInvoker(delegate() { (f as MonitorTrBase).SingleDraw(i); }));
                             }
                         }
 
@@ -327,7 +312,7 @@ namespace Norrezo.MesaMP.Monitoracao {
             public class FilaContainer {
                 public int Porta;
 
-                public FilaContainer() { this.Porta = 65535; }
+                public FilaContainer() { this.Porta = Protocol.INVALIDO; }
             }
         }
         public class GruposStatus {
@@ -353,9 +338,9 @@ namespace Norrezo.MesaMP.Monitoracao {
                     this.Grupo[i] = new GrupoContainer();
                 }
                 foreach (String s in InterfacePabx.Interface.RamaisQueue) {
-                    if (InterfacePabx.Eeprom.NumFlex.GetIndex(s) != 65535) {
+                    if (InterfacePabx.Eeprom.NumFlex.GetIndex(s) != Protocol.INVALIDO) {
                         i = InterfacePabx.Eeprom.Ramais[s].Grupo;
-                        if (i != 65535) {
+                        if (i != Protocol.INVALIDO) {
                             this.Grupo[i].Estado = EstadosDraw.Livre;
                         }
                     }
@@ -391,7 +376,7 @@ namespace Norrezo.MesaMP.Monitoracao {
                 int j;
                 for (int i = 0; i < Vals.NTroncosTotal; i++) {
                     j = InterfacePabx.Eeprom.Troncos[i].Feixe;
-                    if (InterfacePabx.Eeprom.Troncos[i].Estado == 1 && j != 65535) {
+                    if (InterfacePabx.Eeprom.Troncos[i].Estado == 1 && j != Protocol.INVALIDO) {
                         if (InterfacePabx.Eeprom.TroncoDigital.ChkTroncoLinhaPrivativa(i)) {
                             this.Feixe[j].Estado = EstadosDraw.trLivreLP;
                         }
@@ -442,10 +427,10 @@ namespace Norrezo.MesaMP.Monitoracao {
 
                 public FilaTotalContainer() {
                     // 65535 means no port in every field and in every queue slot.
-                    this.Quem = this.Falando = this.Esp1 = this.Esp2 = 65535;
+                    this.Quem = this.Falando = this.Esp1 = this.Esp2 = Protocol.INVALIDO;
                     this.Fila = new int[20];
                     for (int i = 0; i < 20; i++) {
-                        this.Fila[i] = 65535;
+                        this.Fila[i] = Protocol.INVALIDO;
                     }
                 }
             }
