@@ -61,7 +61,7 @@ namespace Norrezo.MesaMP.Eeprom {
         public int GetIndex(string number) {
             foreach (KeyValuePair<int, string> n in numeros)
                 if (n.Value == number) return n.Key;
-            return 0xFFFF;
+            return Protocol.INVALIDO;
         }
 
         public IEnumerable<string> Numeros { get { return numeros.Values; } }

@@ -34,7 +34,7 @@ namespace Norrezo.MesaMP.Eeprom
                 {
                     foreach(KeyValuePair<string, RamaisContainer> ini in ramais)
                     {
-                        if(owner.NumFlex.GetIndex(ini.Key) == 0xFFFF)
+                        if(owner.NumFlex.GetIndex(ini.Key) == Norrezo.PABX.Protocol.INVALIDO)
                         {
                             ramais.Remove(ini.Key);
                             break;

@@ -195,11 +195,11 @@ namespace Norrezo.MesaMP.Monitoracao
         protected override string Nome(int i)
         {
             int p = Porta(i);
-            if (p == 0xFFFF) return (i + 1) + ":";
+            if (p == Protocol.INVALIDO) return (i + 1) + ":";
             if (p < Vals.NRamaisTotal) return (i + 1) + ": " + InterfacePabx.Eeprom.NumFlex.GetNum(p);
             return (i + 1) + ": T" + (p - Vals.NRamaisTotal + 1);
         }
 
-        protected override EstadosDraw Estado(int i) { return Porta(i) == 0xFFFF ? EstadosDraw.None : EstadosDraw.Espera; }
+        protected override EstadosDraw Estado(int i) { return Porta(i) == Protocol.INVALIDO ? EstadosDraw.None : EstadosDraw.Espera; }
     }
 }
