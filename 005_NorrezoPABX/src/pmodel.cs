@@ -332,33 +332,33 @@ namespace Norrezo.PABX {
       testeVivo.Enabled = false;
       // The first length byte is added to the checksum here because the sender's checksum also
       // covers both length bytes.
-      tamanho = (ushort)((int)b << 8 & 0XFF00);
+      tamanho = (ushort)(b << 8 & 0XFF00);
       checksum = b; info = null;
       // A first byte of 32 or more can't be a length high byte. Only 251, 252 and 253 (ACK, NACK,
       // ABORT) begin a two-byte flag frame. Any other such byte is dropped and the decoder stays
       // in TamH.
       if (b < 32) Estado = Estados.TamL;
-      else if (b == 251 || b == 252 ||
-        b == 253) {
+      else if (b == (byte)Flags.ACK || b == (byte)Flags.NACK ||
+        b == (byte)Flags.ABORT) {
         tipo = (Comandos)b;
         Estado = Estados.Flag;
       }
 
     }
-    private void DecodeTamL(byte b) { checksum += b; tamanho |= (ushort)((int)b & 0xFF); Estado = Estados.Tipo; }
+    private void DecodeTamL(byte b) { checksum += b; tamanho |= (ushort)(b & 0xFF); Estado = Estados.Tipo; }
     private void DecodeTipo(byte b) {
-      // Type codes above 80 are outside the Comandos range the receiver accepts, so the frame is
-      // dropped and decoding resynchronises at the next byte.
-      if (b > 80) { Estado = Estados.TamH; return; }
+      // Type codes above FIMTIPOS are outside the Comandos range the receiver accepts, so the
+      // frame is dropped and decoding resynchronises at the next byte.
+      if (b > (byte)Comandos.FIMTIPOS) { Estado = Estados.TamH; return; }
       checksum += b; tipo = (Comandos)b; Estado = Estados.EndH;
     }
     private void DecodeEndH(byte b) {
-      checksum += b; endereco = (Enderecos)((int)b << 8 & 0XFF00);
+      checksum += b; endereco = (Enderecos)(b << 8 & 0XFF00);
       Estado = Estados.EndL;
     }
 
     private void DecodeEndL(byte b) {
-      checksum += b; endereco |= (Enderecos)((int)b & 0xFF);
+      checksum += b; endereco |= (Enderecos)(b & 0xFF);
       // An address beyond the total extension count is dropped unless it is broadcast. This
       // compares against Vals.NRamaisTotal, so Vals.Update must have run for the connected model
       // first.
@@ -381,7 +381,7 @@ namespace Norrezo.PABX {
     private void DecodeFlag(byte b) {
       // A frame that does not end in 0xFE is dropped silently, with neither an ACK nor a NACK sent
       // back.
-      if (b == 254) {
+      if (b == (byte)Flags.FLAG) {
         // Flag frames carry the flag value in tipo, set by DecodeTamH, and have no checksum.
         if (tipo == (Comandos)Flags.ACK || tipo == (Comandos)Flags.NACK ||
           tipo == (Comandos)Flags.ABORT) {
@@ -389,12 +389,12 @@ namespace Norrezo.PABX {
           rxFlag((Flags)tipo);
         }
         else if (checksum == 0) {
-          txdata(new byte[] { 0xfb, 0xfe }); // envia o ack
+          txdata(new byte[] { (byte)Flags.ACK, (byte)Flags.FLAG }); // envia o ack
 
           if (OnDecodePacket != null) OnDecodePacket(endereco, tipo, info);// avisa o receptor
         }
         else {
-          txdata(new byte[] { 0xFC, 0XFE });
+          txdata(new byte[] { (byte)Flags.NACK, (byte)Flags.FLAG });
         }
 
       }
@@ -488,7 +488,7 @@ namespace Norrezo.PABX {
       // For example, a running sum of 0x37 gives 0xC9, and 0x37 + 0xC9 = 0x100. When chk is 0 the
       // cast yields 0, which keeps the rule.
       pkt[j++] = (byte)(256 - chk);
-      pkt[j] = 0xFE;
+      pkt[j] = (byte)Flags.FLAG;
 
       txdata(pkt); // transmite o pacote
       timeout.Enabled = true; // aguarda o timeout para reagir caso o remetente sumiu
@@ -510,13 +510,13 @@ namespace Norrezo.PABX {
     /// 300 back into 0x01 and 0x2C.
     /// </summary>
     public static int cPorta(byte H, byte L) {
-      return ((int)H & 0xff) << 8 | (int)L & 0xff;
+      return (H & 0xff) << 8 | L & 0xff;
     }
     public static byte cPortaH(int P) {
-      return (byte)(((int)P >> 8) & 0xff);
+      return (byte)((P >> 8) & 0xff);
     }
     public static byte cPortaL(int P) {
-      return (byte)(((int)P) & 0xff);
+      return (byte)(P & 0xff);
     }
     #endregion
   }//fim Protocol
