@@ -75,7 +75,7 @@ namespace Norrezo.MesaMP.Bilhetagem
 		public string ToString(bool findName)
 		{
 			StringBuilder s = new StringBuilder();
-			if (Flag.IndexOf(((int)Flags.GuardaNoturno).ToString("d")) >= 0)
+			if (GuardaNoturno)
 			{
 				s.Append(' ');
 				// Night-service lines keep only extension and date, padded so the date lines up
@@ -101,7 +101,7 @@ namespace Norrezo.MesaMP.Bilhetagem
 				s.Append(c);
 				string z = "    " + Ramal;
 				s.Append(z.Substring(z.Length - 4));
-				s.Append(Flag.IndexOf(((int)Flags.Entrada).ToString("d")) >= 0 ? '<' : ' ');
+				s.Append(Entrada ? '<' : ' ');
 				z = "  " + Tronco.ToString();
 				s.Append(z.Substring(z.Length - 2));
 				s.Append(' ');
@@ -114,7 +114,7 @@ namespace Norrezo.MesaMP.Bilhetagem
 				s.Append(' ');
 				s.Append(Data.ToString("dd/MM/yyyy HH:mm "));
 				s.Append(Duracao.ToString(" HH:mm:ss "));
-				if (Flag.IndexOf(((int)Flags.Entrada).ToString("d")) >= 0)
+				if (Entrada)
 				{
 					// Ring time 255 marks an unanswered incoming call.
 					if (Tempo == 255)

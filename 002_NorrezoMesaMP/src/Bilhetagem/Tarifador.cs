@@ -65,7 +65,6 @@ namespace Norrezo.MesaMP.Bilhetagem
 					{
 						while (sr.Peek() >= 0)
 							socket.Send(Encoding.ASCII.GetBytes(sr.ReadLine() + "\n"));
-						sr.Close();
 					}
 				}
 				File.Delete(filename);
@@ -110,16 +109,15 @@ namespace Norrezo.MesaMP.Bilhetagem
 			if (Clients.Count > 0) {
 				foreach(ClientSocket socket in Clients)
 					socket.Send(data);
-				}
+			}
 			else {
 				// Append creates the file on first use and adds to it on later calls.
 				using(FileStream fs = new FileStream(filename, FileMode.Append, FileAccess.Write, FileShare.None)) {
 					using(StreamWriter sw = new StreamWriter(fs)) {
 						sw.WriteLine(texto);
-						sw.Close();
-						}
 					}
 				}
 			}
-		}		
+		}
 	}
+}
