@@ -54,8 +54,7 @@ namespace Norrezo.MesaMP
         }
         public static implicit operator IdcString(string str)
         {
-            IdcString chain = new IdcString(str, 0xff);
-            return chain;
+            return new IdcString(str, 0xff);
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 
 using Com = Norrezo.MesaMP.Com32.Comunicacao.Com32;
@@ -65,8 +66,8 @@ namespace Norrezo.MesaMP.Agenda
             }
         }
 
-        #region Database Interafce
-        public System.Collections.Generic.IEnumerable<string[]> Items(string filter)
+        #region Database Interface
+        public IEnumerable<string[]> Items(string filter)
         {
             if(ag.IsCreated)
             {
@@ -75,7 +76,7 @@ namespace Norrezo.MesaMP.Agenda
             return null;
         }
 
-        public System.Collections.Generic.IEnumerable<Norrezo.Agenda.OutlookItem> OutlookItems(string filter)
+        public IEnumerable<A.OutlookItem> OutlookItems(string filter)
         {
             if(ag.IsCreated)
             {
@@ -133,20 +134,18 @@ namespace Norrezo.MesaMP.Agenda
         #region IAgenda
         public string Locate(string value)
         {
-                    try
-                    {
-            if (value.Equals(String.Empty)) { return null; }
-
-            if (ag != null)
+            try
             {
-                        string encontrado = ag.Find(value);
-                if (!encontrado.Equals(String.Empty)) { return encontrado; }
-            }
-                        return LocatePabx(value);
-                    }
-                    catch{
+                if (value.Equals(String.Empty)) { return null; }
 
-                    }
+                if (ag != null)
+                {
+                    string encontrado = ag.Find(value);
+                    if (!encontrado.Equals(String.Empty)) { return encontrado; }
+                }
+                return LocatePabx(value);
+            }
+            catch { }
             return null;
         }
 
@@ -160,7 +159,7 @@ namespace Norrezo.MesaMP.Agenda
             //Ramal Individual Exato
             if (isExistAgenda)
             {
-                foreach (System.Collections.Generic.KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaIndividual[id])
+                foreach (KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaIndividual[id])
                 {
                     if (item.Value.AgendaCPCT.Equals(num))
                     {
@@ -170,7 +169,7 @@ namespace Norrezo.MesaMP.Agenda
                 }
             }
             //Ramal Geral Exato
-            foreach (System.Collections.Generic.KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaGlobal)
+            foreach (KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaGlobal)
             {
                 if (item.Value.AgendaCPCT.Equals(num))
                 {
@@ -185,7 +184,7 @@ namespace Norrezo.MesaMP.Agenda
                 string final8 = num.Substring(num.Length - 8);
                 if (isExistAgenda)
                 {
-                    foreach (System.Collections.Generic.KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaIndividual[id])
+                    foreach (KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaIndividual[id])
                     {
                         if (item.Value.AgendaCPCT.Length >= 8 && item.Value.AgendaCPCT.Substring(item.Value.AgendaCPCT.Length - 8).Equals(final8))
                         {
@@ -195,7 +194,7 @@ namespace Norrezo.MesaMP.Agenda
                     }
                 }
                 //Ramal Geral Quase
-                foreach (System.Collections.Generic.KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaGlobal)
+                foreach (KeyValuePair<int, Eep.AgendaE2p.Agenda_t> item in Eep.InterfacePabx.Agenda.AgendaGlobal)
                 {
                     if (item.Value.AgendaCPCT.Length >= 8 && item.Value.AgendaCPCT.Substring(item.Value.AgendaCPCT.Length - 8).Equals(final8))
                     {
