@@ -8,8 +8,8 @@ namespace Updater {
         /// </summary>
         [STAThread]
         static void Main(string[] args) {
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             Application.Run(new Main(args));
         }
     }

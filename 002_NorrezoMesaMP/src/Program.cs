@@ -13,8 +13,8 @@ namespace Norrezo.MesaMP {
         /// </summary>
         [STAThread]
         static void Main(string[] args) {
-            System.Windows.Forms.Application.EnableVisualStyles();
-            System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new CultureInfo(Company.DefaultLanguage);
             Configuracao.Load(Profile.Path + "data/mesamp.xml");
             Vals.Update(Company.SelectModel(Configuracao.Modelo));
