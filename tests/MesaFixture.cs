@@ -28,7 +28,7 @@ public class MesaFixture : IDisposable
         Profile.Path = Helpers.TempDir();
         Directory.CreateDirectory(Profile.Path + "data");
         File.WriteAllText(Profile.Path + "data/mesamp.xml",
-            File.ReadAllText(Path.Combine(Helpers.Root, "002_NorrezoMesaMP", "data", "mesamp.xml")).Replace("5001", Port.ToString()));
+            File.ReadAllText(Path.Combine(Helpers.Root, "Norrezo.MesaMP", "data", "mesamp.xml")).Replace("5001", Port.ToString()));
         Configuracao.Load(Profile.Path + "data/mesamp.xml");
         Vals.Update(Norrezo.OEM.Company.SelectModel(Configuracao.Modelo));
         StartServer();
