@@ -233,7 +233,7 @@ namespace Norrezo.PABX {
     #endregion
 
     #region variaveis
-    public delegate void Transmitter(byte[] text);
+    public delegate void Transmitter(byte[] data);
     private class Pacote {
       private readonly byte tipo;
       private readonly byte[] info;

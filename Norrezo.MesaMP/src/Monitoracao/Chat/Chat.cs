@@ -65,7 +65,7 @@ namespace Norrezo.MesaMP.Monitoracao.Chat
 
         private int Peer
         {
-            get { return lista.SelectedItem == null ? -1 : (int)((KeyValuePair<int, string>)lista.SelectedItem).Key; }
+            get { return lista.SelectedItem == null ? -1 : ((KeyValuePair<int, string>)lista.SelectedItem).Key; }
         }
 
         private void Envia()
